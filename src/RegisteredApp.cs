@@ -7,6 +7,7 @@ namespace GardaLin
     using System.IO;
     using System.Management;
     using System.Runtime.InteropServices;
+    using System.Runtime.InteropServices.ComTypes;
     using System.Security.Cryptography.X509Certificates;
     using System.Text;
     using System.Windows;
