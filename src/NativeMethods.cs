@@ -174,7 +174,7 @@ namespace GardaLin
         [DllImport("shell32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
         private static extern int SHGetLocalizedName(string pszPath, StringBuilder pszResModule, uint cch, out int pidsRes);
 
-        [DllImport("kernel32.dll", EntryPoint = "LoadLibraryExW", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
+        [DllImport("kernel32.dll", EntryPoint = "LoadLibraryExW", CharSet = CharSet.Unicode, ExactSpelling = true)]
         private static extern IntPtr LoadLibraryEx(string lpLibFileName, IntPtr hFile, uint dwFlags);
 
         [DllImport("user32.dll", EntryPoint = "LoadStringW", CharSet = CharSet.Unicode, ExactSpelling = true)]
