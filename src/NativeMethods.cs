@@ -38,11 +38,12 @@ namespace GardaLin
         /// <returns>Returns true only when WinVerifyTrust reports the signature as trusted.</returns>
         public static bool WinVerifyTrust(string fileName)
         {
+            int fileInfoSize = Marshal.SizeOf(typeof(WINTRUST_FILE_INFO));
             WINTRUST_FILE_INFO fileInfo = new WINTRUST_FILE_INFO();
-            fileInfo.cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_FILE_INFO));
+            fileInfo.cbStruct = (uint)fileInfoSize;
             fileInfo.pcwszFilePath = fileName;
 
-            IntPtr fileInfoPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)));
+            IntPtr fileInfoPtr = Marshal.AllocHGlobal(fileInfoSize);
             Marshal.StructureToPtr(fileInfo, fileInfoPtr, false);
             try
             {
