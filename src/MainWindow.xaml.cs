@@ -21,8 +21,8 @@ namespace GardaLin
         private const string regLocation = @"Software\Intel\ICC\Applications";
         private const string regLocation64 = @"Software\Wow6432Node\Intel\ICC\Applications";
         /// <summary>
-        /// This is appended to Environment.CurrentDirectory, so the uninstaller is found relative
-        /// to the working directory, not to the executable's own folder.
+        /// This is appended to the executable's own folder, where the installer puts the
+        /// uninstaller, so it is found whatever the working directory is.
         /// </summary>
         private const string uninstallLocation = @"\uninstaller\setupICC.exe";
         private const string uninstallArgs = @"-uninstall -confirm -force";
@@ -187,14 +187,25 @@ namespace GardaLin
             {
                 // OpenSubKey returns null when the key is missing; FindAppsInRegistry treats null
                 // as "no apps" and returns, so each of the four locations is optional.
-                RegistryKey key32Bit = Registry.LocalMachine.OpenSubKey(regLocation);
-                this.FindAppsInRegistry(key32Bit);
-                RegistryKey key32BitUserOverride = Registry.CurrentUser.OpenSubKey(regLocation);
-                this.FindAppsInRegistry(key32BitUserOverride);
-                RegistryKey key64Bit = Registry.LocalMachine.OpenSubKey(regLocation64);
-                this.FindAppsInRegistry(key64Bit);
-                RegistryKey key64BitUserOverride = Registry.CurrentUser.OpenSubKey(regLocation64);
-                this.FindAppsInRegistry(key64BitUserOverride);
+                using (RegistryKey key32Bit = Registry.LocalMachine.OpenSubKey(regLocation))
+                {
+                    this.FindAppsInRegistry(key32Bit);
+                }
+
+                using (RegistryKey key32BitUserOverride = Registry.CurrentUser.OpenSubKey(regLocation))
+                {
+                    this.FindAppsInRegistry(key32BitUserOverride);
+                }
+
+                using (RegistryKey key64Bit = Registry.LocalMachine.OpenSubKey(regLocation64))
+                {
+                    this.FindAppsInRegistry(key64Bit);
+                }
+
+                using (RegistryKey key64BitUserOverride = Registry.CurrentUser.OpenSubKey(regLocation64))
+                {
+                    this.FindAppsInRegistry(key64BitUserOverride);
+                }
             }
             catch (ArgumentException)
             {
@@ -224,37 +235,57 @@ namespace GardaLin
                     {
                         // Registry values are read as strings; a value of another type becomes
                         // null and goes down the "path missing" branch.
-                        RegistryKey subKey = key.OpenSubKey(subKeyName);
-                        if (subKey != null)
+                        try
                         {
-                            string appPath = subKey.GetValue("Path") as string;
-                            string deviceClass = subKey.GetValue("Class") as string;
-
-                            if (!string.IsNullOrEmpty(appPath))
+                            using (RegistryKey subKey = key.OpenSubKey(subKeyName))
                             {
-                                FileInfo applicationFile = new FileInfo(appPath);
-                                if (applicationFile.Exists)
+                                if (subKey != null)
                                 {
-                                    RegisteredApp app = RegisteredApp.Create(appPath, deviceClass);
-                                    // Contains relies on Equals, which compares Name, Parameters,
-                                    // Target and Description, so two shortcuts to the same target
-                                    // with different arguments both stay in the list.
-                                    if ((app != null) && (!this.appList.Contains(app)))
+                                    string appPath = subKey.GetValue("Path") as string;
+                                    string deviceClass = subKey.GetValue("Class") as string;
+
+                                    if (!string.IsNullOrEmpty(appPath))
                                     {
-                                        this.appList.Add(app);
+                                        FileInfo applicationFile = new FileInfo(appPath);
+                                        if (applicationFile.Exists)
+                                        {
+                                            RegisteredApp app = RegisteredApp.Create(appPath, deviceClass);
+                                            // Contains relies on Equals, which compares Name, Parameters,
+                                            // Target and Description, so two shortcuts to the same target
+                                            // with different arguments both stay in the list.
+                                            if ((app != null) && (!this.appList.Contains(app)))
+                                            {
+                                                this.appList.Add(app);
+                                            }
+                                        }
+                                        else
+                                        {
+                                            string msg = "Application shortcut file does not exist: " + appPath;
+                                            EventLogHelper.LogMessage(msg, EventLogEntryType.Warning);
+                                        }
+                                    }
+                                    else
+                                    {
+                                        string msg = "Application shortcut path missing from the registry for: " + subKeyName;
+                                        EventLogHelper.LogMessage(msg, EventLogEntryType.Warning);
                                     }
                                 }
-                                else
-                                {
-                                    string msg = "Application shortcut file does not exist: " + appPath;
-                                    EventLogHelper.LogMessage(msg, EventLogEntryType.Warning);
-                                }
                             }
-                            else
-                            {
-                                string msg = "Application shortcut path missing from the registry for: " + subKeyName;
-                                EventLogHelper.LogMessage(msg, EventLogEntryType.Warning);
-                            }
+                        }
+                        catch (PathTooLongException e)
+                        {
+                            string msg = "The shortcut path was too long.  " + e.Message;
+                            EventLogHelper.LogMessage(msg, EventLogEntryType.Warning);
+                        }
+                        catch (ArgumentException)
+                        {
+                            string msg = "Invalid application shortcut path in the registry for: " + subKeyName;
+                            EventLogHelper.LogMessage(msg, EventLogEntryType.Warning);
+                        }
+                        catch (NotSupportedException)
+                        {
+                            string msg = "Invalid application shortcut path in the registry for: " + subKeyName;
+                            EventLogHelper.LogMessage(msg, EventLogEntryType.Warning);
                         }
                     }
                 }
@@ -355,10 +386,12 @@ namespace GardaLin
                 {
                     // Only Target and Arguments come from the shortcut; the working directory is
                     // not set, so it is inherited from this process.
-                    var process = new Process();
-                    process.StartInfo.FileName = app.Target;
-                    process.StartInfo.Arguments = app.Parameters;
-                    process.Start();
+                    using (var process = new Process())
+                    {
+                        process.StartInfo.FileName = app.Target;
+                        process.StartInfo.Arguments = app.Parameters;
+                        process.Start();
+                    }
                 }
             }
             catch (InvalidOperationException)
@@ -379,10 +412,12 @@ namespace GardaLin
         {
             try
             {
-                var process = new Process();
-                process.StartInfo.FileName = Environment.CurrentDirectory + uninstallLocation;
-                process.StartInfo.Arguments = uninstallArgs;
-                process.Start();
+                using (var process = new Process())
+                {
+                    process.StartInfo.FileName = Path.GetDirectoryName(typeof(MainWindow).Assembly.Location) + uninstallLocation;
+                    process.StartInfo.Arguments = uninstallArgs;
+                    process.Start();
+                }
             }
             catch (InvalidOperationException)
             {

@@ -5,7 +5,7 @@ namespace GardaLin
     using System.Text;
 
     /// <summary>
-    /// Calls into wintrust.dll, msi.dll, shell32.dll, user32.dll and kernel32.dll for
+    /// Calls into wintrust.dll, msi.dll, shell32.dll, user32.dll, kernel32.dll and gdi32.dll for
     /// RegisteredApp.
     /// </summary>
     internal static class NativeMethods
@@ -184,6 +184,15 @@ namespace GardaLin
         [DllImport("kernel32.dll", ExactSpelling = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
         private static extern bool FreeLibrary(IntPtr hLibModule);
+
+        /// <summary>
+        /// Deletes a GDI object, such as the bitmap handle that Bitmap.GetHbitmap returns.
+        /// </summary>
+        /// <param name="hObject">The GDI object's handle.</param>
+        /// <returns>Returns true when the object was deleted.</returns>
+        [DllImport("gdi32.dll", ExactSpelling = true)]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        public static extern bool DeleteObject(IntPtr hObject);
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct WINTRUST_FILE_INFO

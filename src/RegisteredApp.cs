@@ -188,8 +188,10 @@ namespace GardaLin
                         }
 
                         // Get the associated icon
-                        System.Drawing.Icon appIcon = System.Drawing.Icon.ExtractAssociatedIcon(this.Target);
-                        this.ImageSource = ConvertIconToBitmapSource(appIcon);
+                        using (System.Drawing.Icon appIcon = System.Drawing.Icon.ExtractAssociatedIcon(this.Target))
+                        {
+                            this.ImageSource = ConvertIconToBitmapSource(appIcon);
+                        }
 
                         success = true;
                     }
@@ -211,6 +213,10 @@ namespace GardaLin
                     msg = e.Message;
                 }
                 catch (ArgumentException e)
+                {
+                    msg = e.Message;
+                }
+                catch (COMException e)
                 {
                     msg = e.Message;
                 }
@@ -248,12 +254,22 @@ namespace GardaLin
             try
             {
                 // Get icon as a bitmap then as a BitmapSource
-                Bitmap icon = appIcon.ToBitmap();
-                // GetHbitmap returns a GDI handle owned by the caller, and
-                // CreateBitmapSourceFromHBitmap copies the pixels from it.
-                IntPtr hBitmap = icon.GetHbitmap();
-                BitmapSizeOptions sizeOptions = BitmapSizeOptions.FromWidthAndHeight(icon.Width, icon.Height);
-                bitmap = Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, sizeOptions);
+                using (Bitmap icon = appIcon.ToBitmap())
+                {
+                    // GetHbitmap returns a GDI handle owned by the caller, and
+                    // CreateBitmapSourceFromHBitmap copies the pixels from it, so the handle is
+                    // deleted afterwards.
+                    IntPtr hBitmap = icon.GetHbitmap();
+                    try
+                    {
+                        BitmapSizeOptions sizeOptions = BitmapSizeOptions.FromWidthAndHeight(icon.Width, icon.Height);
+                        bitmap = Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, sizeOptions);
+                    }
+                    finally
+                    {
+                        NativeMethods.DeleteObject(hBitmap);
+                    }
+                }
             }
             catch (ArgumentException)
             {
@@ -354,10 +370,9 @@ namespace GardaLin
                         if (cert2 != null)
                         {
                             string subject = cert2.GetNameInfo(X509NameType.SimpleName, false);
-                            // Substring(0, 17) throws ArgumentOutOfRangeException for a subject
-                            // shorter than 17 characters. That exception is an ArgumentException,
-                            // so IsValid's catch rejects the app and logs it.
-                            if (subject.Substring(0, 17) == "Intel Corporation")
+                            // The whole signer name must match, so a name that only begins with
+                            // the company name is rejected.
+                            if (subject == "Intel Corporation")
                             {
                                 success = true;
                             }
@@ -435,33 +450,35 @@ namespace GardaLin
                 if (!string.IsNullOrEmpty(wmiClassName))
                 {
                     ObjectQuery query = new ObjectQuery("SELECT * FROM " + wmiClassName);
-                    ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
-
-                    foreach (ManagementObject device in searcher.Get())
+                    using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
+                    using (ManagementObjectCollection devices = searcher.Get())
                     {
-                        if (device != null)
+                        foreach (ManagementObject device in devices)
                         {
-                            try
+                            if (device != null)
                             {
-                                // ConfigManagerErrorCode 0 means the device is working, so
-                                // disabled or failing devices are skipped.
-                                uint errorCode = Convert.ToUInt32(device["ConfigManagerErrorCode"], CultureInfo.CurrentCulture);
-                                if (errorCode == 0)
+                                try
                                 {
-                                    string pnpDeviceId = Convert.ToString(device["PNPDeviceID"], CultureInfo.CurrentCulture);
-                                    // Only a device whose PNPDeviceID contains "VEN_8086" counts;
-                                    // the first working match ends the search.
-                                    if (!string.IsNullOrEmpty(pnpDeviceId) && pnpDeviceId.Contains("VEN_8086"))
+                                    // ConfigManagerErrorCode 0 means the device is working, so
+                                    // disabled or failing devices are skipped.
+                                    uint errorCode = Convert.ToUInt32(device["ConfigManagerErrorCode"], CultureInfo.CurrentCulture);
+                                    if (errorCode == 0)
                                     {
-                                        return true;
+                                        string pnpDeviceId = Convert.ToString(device["PNPDeviceID"], CultureInfo.CurrentCulture);
+                                        // Only a device whose PNPDeviceID contains "VEN_8086" counts;
+                                        // the first working match ends the search.
+                                        if (!string.IsNullOrEmpty(pnpDeviceId) && pnpDeviceId.Contains("VEN_8086"))
+                                        {
+                                            return true;
+                                        }
                                     }
                                 }
-                            }
-                            catch (Exception)
-                            {
-                                // One faulty device is logged and skipped, so the scan moves on to
-                                // the remaining instances.
-                                EventLogHelper.LogMessage("Exception when retrieving the device class information because the class name is invalid = " + deviceClass, EventLogEntryType.Warning);
+                                catch (Exception)
+                                {
+                                    // One faulty device is logged and skipped, so the scan moves on to
+                                    // the remaining instances.
+                                    EventLogHelper.LogMessage("Exception when retrieving the device class information because the class name is invalid = " + deviceClass, EventLogEntryType.Warning);
+                                }
                             }
                         }
                     }
