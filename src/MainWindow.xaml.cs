@@ -359,8 +359,8 @@ namespace GardaLin
 
         private void App_KeyUp(object sender, KeyEventArgs e)
         {
-            // Key.Return appears twice; only Enter and Space launch the app.
-            if (e.Key == Key.Return || e.Key == Key.Space || e.Key == Key.Return)
+            // Only Enter and Space launch the app.
+            if (e.Key == Key.Return || e.Key == Key.Space)
             {
                 ListViewItem appItem = sender as ListViewItem;
                 if (appItem != null)
