@@ -11,11 +11,8 @@ namespace GardaLin
         /// </summary>
         private const string sourceName = "GardaLin";
 
-        // Path for the debug log
-        private const string LogFileName = @"\GardaLinLog.log";
-
         /// <summary>
-        /// Prevent body from declaring default constructor.
+        /// Prevent the compiler from declaring a public default constructor.
         /// </summary>
         private EventLogHelper()
         {
