@@ -15,7 +15,7 @@ namespace GardaLin
         /// </summary>
         private const int GuidBufferLength = 39;
 
-        private const int MAX_PATH = 260;
+        internal const int MAX_PATH = 260;
 
         private const uint WTD_UI_NONE = 2;
         private const uint WTD_REVOKE_NONE = 0;
@@ -272,7 +272,7 @@ namespace GardaLin
         public uint dwReserved0;
         public uint dwReserved1;
 
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = NativeMethods.MAX_PATH)]
         public string cFileName;
 
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 14)]

@@ -117,8 +117,8 @@ namespace GardaLin
 
                     // Resolve target path
                     WIN32_FIND_DATAW findData = new WIN32_FIND_DATAW();
-                    // 260 matches the classic MAX_PATH; longer targets are truncated by GetPath.
-                    StringBuilder targetBuilder = new StringBuilder(260);
+                    // Targets longer than MAX_PATH are truncated by GetPath.
+                    StringBuilder targetBuilder = new StringBuilder(NativeMethods.MAX_PATH);
                     scObj.GetPath(targetBuilder, targetBuilder.Capacity, out findData, SLGP_FLAGS.SLGP_UNCPRIORITY);
 
                     this.Target = targetBuilder.ToString();
