@@ -77,13 +77,13 @@ namespace GardaLin
         /// </summary>
         /// <param name="shortcutPath">Path of the shortcut.</param>
         /// <param name="productCode">The product code, or Guid.Empty.</param>
-        /// <param name="targetString">The feature id, or null.</param>
+        /// <param name="featureId">The feature id, or null.</param>
         /// <param name="componentId">The component code, or Guid.Empty.</param>
         /// <returns>The result of MsiGetShortcutTarget; 0 on success.</returns>
-        public static uint GetShortcutTarget(string shortcutPath, out Guid productCode, out string targetString, out Guid componentId)
+        public static uint GetShortcutTarget(string shortcutPath, out Guid productCode, out string featureId, out Guid componentId)
         {
             productCode = Guid.Empty;
-            targetString = null;
+            featureId = null;
             componentId = Guid.Empty;
 
             StringBuilder product = new StringBuilder(GuidBufferLength);
@@ -93,7 +93,7 @@ namespace GardaLin
             if (result == 0)
             {
                 Guid.TryParse(product.ToString(), out productCode);
-                targetString = feature.ToString();
+                featureId = feature.ToString();
                 Guid.TryParse(component.ToString(), out componentId);
             }
 

@@ -132,12 +132,12 @@ namespace GardaLin
                         {
                             uint ret;
                             Guid productCode;
-                            string targetString;
+                            string featureId;
                             Guid componentId;
 
                             // Determine the type of shortcut, if it is a Darwin advertised shortcut
                             // retrieve the path to the component.
-                            ret = NativeMethods.GetShortcutTarget(shortcutPath, out productCode, out targetString, out componentId);
+                            ret = NativeMethods.GetShortcutTarget(shortcutPath, out productCode, out featureId, out componentId);
                             if (ret == 0)
                             {
                                 // Both GUIDs are passed in "B" form, with braces, such as
